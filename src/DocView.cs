@@ -89,6 +89,9 @@ namespace PdfViewer
             TabStop = true;
         }
 
+        // Mono's Windows Forms has no Control.DeviceDpi (MissingMethodException), so the screen's dpi is read once here.
+        private new int DeviceDpi { get; } = (int)Math.Round(Graphics.FromHwnd(IntPtr.Zero).DpiX);
+
         // 100% = 72dpi. Physical size adjusted by the monitor dpi.
         float Base => DeviceDpi / 72f;
         /// <summary>

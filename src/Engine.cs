@@ -166,6 +166,20 @@ namespace PdfViewer
         [DllImport(D)] public static extern int FPDFText_GetSchCount(IntPtr h);
         [DllImport(D)] public static extern void FPDFText_FindClose(IntPtr h);
     }
+    // PDFium 구조체 — 필드 순서는 PDFium 헤더와 같다.
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct FS_RECTF { public float Left, Top, Right, Bottom; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct FS_QUADPOINTSF { public float X1, Y1, X2, Y2, X3, Y3, X4, Y4; }
+
+    // FPDF_SaveAsCopy가 블록마다 부르는 콜백. 1을 돌려주면 쓴 것으로 본다.
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate int WriteBlockFn(IntPtr self, IntPtr data, uint size);
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct FPDF_FILEWRITE { public int Version; public IntPtr WriteBlock; }
+
     /// <summary>
     /// A single match can produce several rectangles, for example when it wraps across lines.
     /// </summary>
