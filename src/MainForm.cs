@@ -176,7 +176,7 @@ namespace PdfViewer {
             return b;
         }
 
-        void Error(string msg) { MessageBox.Show(this, msg, AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+        void Error(string msg) { Ui.Choose(this, msg, null, "확인"); }
 
         void SaveSettings() { try { settings.Save(); } catch { } }
 
@@ -484,12 +484,8 @@ namespace PdfViewer {
 
         bool SaveAs() {
             if (doc == null) return false;
-            using (var d = new SaveFileDialog { Filter = "PDF 파일 (*.pdf)|*.pdf", DefaultExt = "pdf", FileName = Path.GetFileName(path) }) {
-                if (d.ShowDialog(this) != DialogResult.OK || !SaveTo(d.FileName)) return false;
-                settings.AddRecent(d.FileName);
-                SaveSettings();
-                return true;
-            }
+            using (var d = new SaveFileDialog { Filter = "PDF 파일 (*.pdf)|*.pdf", DefaultExt = "pdf", FileName = Path.GetFileName(path) })
+                return d.ShowDialog(this) == DialogResult.OK && SaveTo(d.FileName);
         }
 
         internal bool SaveTo(string file) {
@@ -497,7 +493,8 @@ namespace PdfViewer {
             try { doc.SaveTo(file); }
             catch (Exception ex) { Error("저장하지 못했습니다: " + ex.Message); return false; }
             finally { doc.Locked = false; }
-            path = file;
+            // 새 경로에 저장했으면 이제 그 파일을 들고, 최근 파일에 넣는다
+            if (file != path) { path = file; settings.AddRecent(file); SaveSettings(); }
             status.Text = "저장했습니다: " + file;
             UpdateTitle();
             return true;
