@@ -24,8 +24,8 @@ namespace PdfViewer.Tests {
             var f = T.Window(T.Pdf("before-locked.pdf", 1));
             string second = null;
             T.Answer((d, _) => {
-                All(d).OfType<TextBox>().Single().Text = "wrong";
-                T.Answer((d2, text) => { second = text; All(d2).OfType<TextBox>().Single().Text = "user"; T.Click(d2, "확인"); });
+                T.All(d).OfType<TextBox>().Single().Text = "wrong";
+                T.Answer((d2, text) => { second = text; T.All(d2).OfType<TextBox>().Single().Text = "user"; T.Click(d2, "확인"); });
                 T.Click(d, "확인");
             });
             Assert.True(f.OpenFile(p));
@@ -34,7 +34,20 @@ namespace PdfViewer.Tests {
             T.Close(f);
         }
 
-        static System.Collections.Generic.IEnumerable<Control> All(Control c) { return T.All(c); }
+        [Fact]
+        public void RendererDropsSkippedJobsAndRendersTheRest() {
+            using (var d = PdfDoc.Open(T.Pdf("render.pdf", 2), null, out _))
+            using (var r = new Renderer(d)) {
+                var done = new System.Collections.Concurrent.ConcurrentQueue<int>();
+                var jobs = new System.Collections.Generic.List<RenderJob>();
+                foreach (int p in new[] { 0, 1 })
+                    jobs.Add(new RenderJob { Version = d.Version, Page = p, Scale = 0.5f, Skip = () => p == 0, Done = (j, bmp, sec) => { done.Enqueue(j.Page); bmp.Dispose(); } });
+                r.WantMain(jobs);
+                Assert.True(T.Pump(() => done.Count > 0));
+                System.Threading.Thread.Sleep(100);
+                Assert.Equal(new[] { 1 }, done.ToArray());
+            }
+        }
 
         [Fact]
         public void DroppedPdfOpens() {
