@@ -57,6 +57,7 @@ namespace PdfViewer {
     sealed class MainForm : Form {
         static readonly Color[] Presets = { Color.FromArgb(255, 236, 61), Color.FromArgb(255, 140, 190), Color.FromArgb(140, 230, 120), Color.FromArgb(120, 200, 255) };
         static readonly string[] PresetNames = { "노랑", "분홍", "연두", "하늘" };
+        const string PdfFilter = "PDF 파일 (*.pdf)|*.pdf";
 
         readonly Settings settings;
         readonly string demo;
@@ -135,7 +136,7 @@ namespace PdfViewer {
             Btn(edit, "쪽 삭제", "고른 쪽(없으면 현재 쪽) 삭제", DeletePages);
             Btn(edit, "끼워 넣기", "다른 PDF를 현재 쪽 뒤에 넣기", InsertPdf);
             edit.Items.Add(new ToolStripSeparator());
-            foreach (LinkedApp a in Apps.All) { LinkedApp app = a; Btn(edit, a.Feature, a.Name, () => RunApp(app)); }
+            foreach (LinkedApp a in Apps.All) Btn(edit, a.Feature, a.Name, () => RunApp(a));
 
             var strip = new StatusStrip();
             strip.Items.Add(status);
@@ -153,7 +154,7 @@ namespace PdfViewer {
             view.Edited += AfterEdit;
             view.FirstShown += OnFirstShown;
             view.HlSelectionChanged += () => hlDelBtn.Enabled = view.HasHlSelection;
-            thumbs.MouseClick += (s, e) => { var it = thumbs.GetItemAt(e.X, e.Y); if (it != null) { view.GoToPage(it.Index); UpdatePage(); } };
+            thumbs.MouseClick += (s, e) => { var it = thumbs.GetItemAt(e.X, e.Y); if (it != null) view.GoToPage(it.Index); };
             thumbs.ItemDrag += (s, e) => { int[] sel = thumbs.SelectedIndices.Cast<int>().ToArray(); if (sel.Length > 0) thumbs.DoDragDrop(sel, DragDropEffects.Move); };
             thumbs.DragOver += (s, e) => e.Effect = e.Data.GetDataPresent(typeof(int[])) ? DragDropEffects.Move : DragDropEffects.None;
             thumbs.DragDrop += (s, e) => { if (e.Data.GetData(typeof(int[])) is int[] sel) MovePagesTo(sel, thumbs.PointToClient(new Point(e.X, e.Y))); };
@@ -186,9 +187,15 @@ namespace PdfViewer {
 
         // ===== 열기 =====
 
+        // PDF 하나를 고르게 한다. 취소하면 null.
+        string PickPdf(string title) {
+            using (var d = new OpenFileDialog { Filter = PdfFilter, Title = title })
+                return d.ShowDialog(this) == DialogResult.OK ? d.FileName : null;
+        }
+
         void OpenDialog() {
-            using (var d = new OpenFileDialog { Filter = "PDF 파일 (*.pdf)|*.pdf" })
-                if (d.ShowDialog(this) == DialogResult.OK) OpenFile(d.FileName);
+            string f = PickPdf("PDF 열기");
+            if (f != null) OpenFile(f);
         }
 
         internal bool OpenFile(string file) {
@@ -244,13 +251,10 @@ namespace PdfViewer {
             renderer = new Renderer(d);
             view.SetDoc(d, renderer);
             old?.Dispose();
-            lastFind = null;
-            findLabel.Text = "";
             settings.AddRecent(file);
             SaveSettings();
             status.Text = file;
-            LoadThumbs();
-            UpdateAll();
+            FollowDoc();
             view.Focus();
         }
 
@@ -452,8 +456,8 @@ namespace PdfViewer {
 
         void InsertPdf() {
             if (doc == null) return;
-            using (var d = new OpenFileDialog { Filter = "PDF 파일 (*.pdf)|*.pdf", Title = "끼워 넣을 PDF" })
-                if (d.ShowDialog(this) == DialogResult.OK) InsertFile(d.FileName);
+            string f = PickPdf("끼워 넣을 PDF");
+            if (f != null) InsertFile(f);
         }
 
         internal void InsertFile(string file) {
@@ -465,6 +469,11 @@ namespace PdfViewer {
         // 편집 뒤: 보기·섬네일·제목·되돌리기 단추가 문서를 따른다
         void AfterEdit() {
             view.DocChanged();
+            FollowDoc();
+        }
+
+        // 새 문서나 바뀐 문서: 찾기 결과를 비우고 섬네일·제목·단추를 다시 맞춘다
+        void FollowDoc() {
             lastFind = null;
             findLabel.Text = "";
             LoadThumbs();
@@ -484,7 +493,7 @@ namespace PdfViewer {
 
         bool SaveAs() {
             if (doc == null) return false;
-            using (var d = new SaveFileDialog { Filter = "PDF 파일 (*.pdf)|*.pdf", DefaultExt = "pdf", FileName = Path.GetFileName(path) })
+            using (var d = new SaveFileDialog { Filter = PdfFilter, DefaultExt = "pdf", FileName = Path.GetFileName(path) })
                 return d.ShowDialog(this) == DialogResult.OK && SaveTo(d.FileName);
         }
 
@@ -564,8 +573,8 @@ namespace PdfViewer {
         // --demo=P,X,Y,H,DX,DY[,1]: 첫 쪽이 보이면 그 점의 형광펜을 손잡이 H로 (DX, DY)만큼 끈다. 읽을 수 없으면 하지 않는다.
         void RunDemo() {
             string[] p = demo.Split(',');
-            var v = new float[p.Length];
             if (p.Length < 6 || p.Length > 7) return;
+            var v = new float[p.Length];
             for (int i = 0; i < p.Length; i++)
                 if (!float.TryParse(p[i], NumberStyles.Float, CultureInfo.InvariantCulture, out v[i])) return;
             RectangleF r = view.DemoHl((int)v[0], new PointF(v[1], v[2]), (int)v[3], v[4], v[5], p.Length == 7 && p[6] == "1");

@@ -39,7 +39,7 @@ namespace PdfViewer.Tests {
             string f = T.Pdf(key + ".pdf", 3);
             string line = T.Line(T.TestMode(out int code, null, key + "=" + f), head);
             Assert.Contains("before=3\tafter=2", line);
-            Assert.EndsWith("ok=1", line.Split(new[] { "\terr" }, System.StringSplitOptions.None)[0].TrimEnd());
+            Assert.Matches(@"\tok=1(\t|$)", line.TrimEnd());
             Assert.Equal(0, code);
         }
 
