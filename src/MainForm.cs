@@ -26,7 +26,7 @@ namespace PdfViewer {
             using (var f = new Form { Text = AppInfo.Name, FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent,
                                       MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, AutoSize = true,
                                       AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(12) }) {
-                var col = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Fill };
+                var col = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, Location = new Point(12, 12) };
                 col.Controls.Add(new Label { Text = text, AutoSize = true, MaximumSize = new Size(440, 0), Margin = new Padding(0, 0, 0, 10) });
                 if (input != null) { input.Width = 300; col.Controls.Add(input); }
                 var row = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 8, 0, 0) };
@@ -150,6 +150,7 @@ namespace PdfViewer {
             Controls.Add(strip);
 
             view.PageChanged += UpdatePage;
+            view.PageChanged += UpdateZoom;     // 전체 폭에서는 쪽마다 배율이 다르다
             view.ZoomChanged += UpdateZoom;
             view.Edited += AfterEdit;
             view.FirstShown += OnFirstShown;
@@ -247,13 +248,13 @@ namespace PdfViewer {
             PdfDoc old = doc;
             renderer?.Dispose();
             doc = d;
-            path = file;
+            path = Path.GetFullPath(file);   // 상대 경로로 받아도 최근 파일·형제 앱에는 전체 경로를 넘긴다
             renderer = new Renderer(d);
             view.SetDoc(d, renderer);
             old?.Dispose();
-            settings.AddRecent(file);
+            settings.AddRecent(path);
             SaveSettings();
-            status.Text = file;
+            status.Text = path;
             FollowDoc();
             view.Focus();
         }

@@ -10,7 +10,10 @@ namespace PdfViewer.Tests {
         [Fact]
         public void CommandLineFileShowsFirstPageWithTitleAndThumbnails() {
             string a = T.Pdf("start.pdf", 3);
-            var f = T.Window(a);
+            Directory.SetCurrentDirectory(T.Dir);
+            var f = T.Window("start.pdf");                  // 상대 경로로 주어도 전체 경로를 든다
+            Assert.Equal(a, f.path);
+            Assert.Equal(a, Settings.Load().Recent[0]);
             Assert.Equal("start.pdf - " + AppInfo.Name, f.Text);
             Assert.Equal("1 / 3", f.pageBox.Text);
             Assert.Equal(3, f.thumbs.Items.Count);
@@ -80,6 +83,10 @@ namespace PdfViewer.Tests {
             T.Key(f, Keys.Enter);
             Assert.Equal(3, f.view.CurrentPage);
             Assert.Equal("4 / 5", f.pageBox.Text);
+            T.Item(f, "오른쪽으로 돌리기").PerformClick();      // 4쪽만 넓어져 전체 폭의 배율이 쪽마다 달라진다
+            T.Item(f, "전체 폭").PerformClick();
+            f.view.GoToPage(0);
+            Assert.Equal(System.Math.Round(f.view.CurrentZoom * 100) + "%", f.zoomLabel.Text);
             T.Close(f);
         }
 
