@@ -288,24 +288,26 @@ namespace PdfViewer {
         // 읽기 전용 파일에는 저장이 막히고, 읽기 전용을 풀면 저장된다
         static int ReadOnlyTest(StringBuilder sb, string file) {
             File.SetAttributes(file, File.GetAttributes(file) | FileAttributes.ReadOnly);
-            var d = PdfDoc.Open(file, null, out _);
-            int before = d.Count;
-            d.DeletePages(new[] { before - 1 });
-            bool blocked = false; string err = "";
-            // The first save must throw while the attribute is set. The attribute is then cleared,
-            // so the file stays writable afterwards.
-            try { d.SaveTo(file); } catch (Exception ex) { blocked = true; err = ex.GetType().Name; }   // 막혀야 한다
-            File.SetAttributes(file, File.GetAttributes(file) & ~FileAttributes.ReadOnly);
-            bool saved2 = false;
-            try { d.SaveTo(file); saved2 = true; } catch (Exception ex) { err += " / " + ex.Message; }  // 풀었으면 저장된다
-            d.Dispose();
-            var chk = PdfDoc.Open(file, null, out _);
-            int after = chk?.Count ?? -1;
-            chk?.Dispose();
-            bool ok = blocked && saved2 && after == before - 1;
-            sb.AppendLine("READONLY\tblocked=" + (blocked ? 1 : 0) + "\tsaved_after_clear=" + (saved2 ? 1 : 0)
-                + "\tbefore=" + before + "\tafter=" + after + "\tok=" + (ok ? 1 : 0) + "\terr=" + err);
-            return ok ? 0 : 1;
+            try {
+                var d = PdfDoc.Open(file, null, out _);
+                int before = d.Count;
+                d.DeletePages(new[] { before - 1 });
+                bool blocked = false; string err = "";
+                // The first save must throw while the attribute is set. The attribute is then cleared,
+                // so the file stays writable afterwards.
+                try { d.SaveTo(file); } catch (Exception ex) { blocked = true; err = ex.GetType().Name; }   // 막혀야 한다
+                File.SetAttributes(file, File.GetAttributes(file) & ~FileAttributes.ReadOnly);
+                bool saved2 = false;
+                try { d.SaveTo(file); saved2 = true; } catch (Exception ex) { err += " / " + ex.Message; }  // 풀었으면 저장된다
+                d.Dispose();
+                var chk = PdfDoc.Open(file, null, out _);
+                int after = chk?.Count ?? -1;
+                chk?.Dispose();
+                bool ok = blocked && saved2 && after == before - 1;
+                sb.AppendLine("READONLY\tblocked=" + (blocked ? 1 : 0) + "\tsaved_after_clear=" + (saved2 ? 1 : 0)
+                    + "\tbefore=" + before + "\tafter=" + after + "\tok=" + (ok ? 1 : 0) + "\terr=" + err);
+                return ok ? 0 : 1;
+            } finally { File.SetAttributes(file, File.GetAttributes(file) & ~FileAttributes.ReadOnly); }   // 열지 못하거나 중간에 실패해도 읽기 전용을 푼다
         }
 
         // 가벼운 실행 취소: 형광펜 편집은 작은 기록만 남기고, 페이지 삭제는 스냅숏으로 되돌린다
