@@ -22,7 +22,7 @@ namespace PdfViewer
         /// </summary>
         public static readonly object Lock = new object();
 
-        private const int K = 10;
+        private const float DeviceScale = 10f;   // ToPage·ToDisplay의 장치 좌표 배율
         private IntPtr doc;
         private IntPtr mem;                       // FPDF_LoadMemDocument가 읽는 버퍼
         public string Password { get; private set; }
@@ -208,13 +208,13 @@ namespace PdfViewer
                 IntPtr page = Native.FPDF_LoadPage(doc, i);
                 try
                 {
-                    // Format 4 is BGRA, written straight into the locked GDI+ pixels with their
-                    // stride, so no copy is needed.
-                    IntPtr fb = Native.FPDFBitmap_CreateEx(bw, bh, 4, bd.Scan0, bd.Stride);
+                    // BGRA is written straight into the locked GDI+ pixels with their stride, so no
+                    // copy is needed.
+                    IntPtr fb = Native.FPDFBitmap_CreateEx(bw, bh, Native.FPDFBitmap_BGRA, bd.Scan0, bd.Stride);
                     // Paint white first so areas the page doesn't draw show as paper.
                     Native.FPDFBitmap_FillRect(fb, 0, 0, bw, bh, 0xFFFFFFFF);
                     if (page != IntPtr.Zero)
-                        Native.FPDF_RenderPageBitmap(fb, page, -region.X, -region.Y, cur.Width, cur.Height, 0, 0x01 /*FPDF_ANNOT*/ | (printing ? 0x800 /*FPDF_PRINTING*/ : 0));
+                        Native.FPDF_RenderPageBitmap(fb, page, -region.X, -region.Y, cur.Width, cur.Height, 0, Native.FPDF_ANNOT | (printing ? Native.FPDF_PRINTING : 0));
                     // Destroying the wrapper does not free the pixels; they belong to bmp.
                     Native.FPDFBitmap_Destroy(fb);
                 }
@@ -241,8 +241,8 @@ namespace PdfViewer
                 // are ints; this keeps a tenth of a unit. Display x 12.34 becomes device 123,
                 // about 12.3 page units.
                 Native.FPDF_DeviceToPage(Page(i), 0, 0,
-                    (int)Math.Round(s.Width * 10), (int)Math.Round(s.Height * 10), 0,
-                    (int)Math.Round(x * 10), (int)Math.Round(y * 10), out px, out py);
+                    (int)Math.Round(s.Width * DeviceScale), (int)Math.Round(s.Height * DeviceScale), 0,
+                    (int)Math.Round(x * DeviceScale), (int)Math.Round(y * DeviceScale), out px, out py);
                 return new PointF((float)px, (float)py);
             }
         }
@@ -254,9 +254,9 @@ namespace PdfViewer
                 SizeF s = Sizes[i];
                 int dx, dy;
                 Native.FPDF_PageToDevice(Page(i), 0, 0,
-                    (int)Math.Round(s.Width * 10), (int)Math.Round(s.Height * 10), 0, px, py, out dx, out dy);
+                    (int)Math.Round(s.Width * DeviceScale), (int)Math.Round(s.Height * DeviceScale), 0, px, py, out dx, out dy);
                 // Divide by the same factor of 10 to get back to display units at scale 1.
-                return new PointF(dx / 10f, dy / 10f);
+                return new PointF(dx / DeviceScale, dy / DeviceScale);
             }
         }
 
@@ -522,8 +522,7 @@ namespace PdfViewer
                 {
                     if (src == IntPtr.Zero)
                     {
-                        // Error code 4 is PDFium's password error.
-                        error = Native.FPDF_GetLastError() == 4 ? "암호가 걸린 PDF는 넣을 수 없습니다." : "열 수 없는 PDF입니다.";
+                        error = Native.FPDF_GetLastError() == Native.FPDF_ERR_PASSWORD ? "암호가 걸린 PDF는 넣을 수 없습니다." : "열 수 없는 PDF입니다.";
                         return -1;
                     }
                     int n = Native.FPDF_GetPageCount(src);
@@ -597,8 +596,7 @@ namespace PdfViewer
         private bool CreatePageHighlight(int i, FS_RECTF pr, Color c)
         {
             float l = pr.Left, r = pr.Right, b = pr.Bottom, t = pr.Top;
-            // Subtype 9 is a highlight annotation.
-            IntPtr ann = Native.FPDFPage_CreateAnnot(Page(i), 9);
+            IntPtr ann = Native.FPDFPage_CreateAnnot(Page(i), Native.FPDF_ANNOT_HIGHLIGHT);
             if (ann == IntPtr.Zero) return false;
             Native.FPDFAnnot_SetColor(ann, 0, c.R, c.G, c.B, 255);
             // Quad point order is top-left, top-right, bottom-left, bottom-right.
@@ -606,8 +604,7 @@ namespace PdfViewer
             Native.FPDFAnnot_AppendAttachmentPoints(ann, ref qp);
             FS_RECTF rc = new FS_RECTF { Left = l, Top = t, Right = r, Bottom = b };
             Native.FPDFAnnot_SetRect(ann, ref rc);
-            // Flag 4 is the PDF "print" annotation flag.
-            Native.FPDFAnnot_SetFlags(ann, 4);
+            Native.FPDFAnnot_SetFlags(ann, Native.FPDF_ANNOT_FLAG_PRINT);
             Native.FPDFPage_CloseAnnot(ann);
             return true;
         }
@@ -630,7 +627,7 @@ namespace PdfViewer
                     bool inside = false;
                     float l = 0, r = 0, t = 0, b = 0;
                     FS_RECTF rc;
-                    if (Native.FPDFAnnot_GetSubtype(ann) == 9 && Native.FPDFAnnot_GetRect(ann, out rc) != 0)
+                    if (Native.FPDFAnnot_GetSubtype(ann) == Native.FPDF_ANNOT_HIGHLIGHT && Native.FPDFAnnot_GetRect(ann, out rc) != 0)
                     {
                         l = Math.Min(rc.Left, rc.Right); r = Math.Max(rc.Left, rc.Right);
                         t = Math.Min(rc.Top, rc.Bottom); b = Math.Max(rc.Top, rc.Bottom);
@@ -660,7 +657,7 @@ namespace PdfViewer
                 FS_RECTF old;
                 // Non-short-circuit & so GetRect always runs; with && the out value `old` would
                 // not be definitely assigned, and it is used below.
-                bool ok = Native.FPDFAnnot_GetSubtype(ann) == 9 & Native.FPDFAnnot_GetRect(ann, out old) != 0;
+                bool ok = Native.FPDFAnnot_GetSubtype(ann) == Native.FPDF_ANNOT_HIGHLIGHT & Native.FPDFAnnot_GetRect(ann, out old) != 0;
                 Native.FPDFPage_CloseAnnot(ann);
                 if (!ok) return -1;
                 UndoStep step = Light ? LightStep(i) : new UndoStep { Snap = SaveToBytes() };
@@ -722,7 +719,7 @@ namespace PdfViewer
                 IntPtr ann = Native.FPDFPage_GetAnnot(page, k);
                 if (ann == IntPtr.Zero) return false;
                 FS_RECTF old;
-                bool ok = Native.FPDFAnnot_GetSubtype(ann) == 9 & Native.FPDFAnnot_GetRect(ann, out old) != 0;
+                bool ok = Native.FPDFAnnot_GetSubtype(ann) == Native.FPDF_ANNOT_HIGHLIGHT & Native.FPDFAnnot_GetRect(ann, out old) != 0;
                 Native.FPDFPage_CloseAnnot(ann);
                 if (!ok) return false;
                 // Recorded before removal; ColorOf needs the annotation to still exist.
@@ -776,7 +773,7 @@ namespace PdfViewer
                     IntPtr an = Native.FPDFPage_GetAnnot(page, k);
                     if (an == IntPtr.Zero) continue;
                     FS_RECTF r;
-                    if (Native.FPDFAnnot_GetSubtype(an) == 9 && Native.FPDFAnnot_GetRect(an, out r) != 0)
+                    if (Native.FPDFAnnot_GetSubtype(an) == Native.FPDF_ANNOT_HIGHLIGHT && Native.FPDFAnnot_GetRect(an, out r) != 0)
                     {
                         FS_RECTF n = Norm(r);
                         float d = Math.Abs(n.Left - want.Left) + Math.Abs(n.Right - want.Right)
@@ -819,7 +816,7 @@ namespace PdfViewer
                     int sub = Native.FPDFAnnot_GetSubtype(ann);
                     bool hit = false;
                     FS_RECTF rc = new FS_RECTF();
-                    if (sub == 9 || sub == 5 || sub == 15)   // 형광펜/사각형/잉크
+                    if (sub == Native.FPDF_ANNOT_HIGHLIGHT || sub == Native.FPDF_ANNOT_SQUARE || sub == Native.FPDF_ANNOT_INK)   // 형광펜/사각형/잉크
                     {
                         if (Native.FPDFAnnot_GetRect(ann, out rc) != 0)
                         {
@@ -833,7 +830,7 @@ namespace PdfViewer
                     {
                         // Other subtypes can't be rebuilt from a rect and colour, so they need a
                         // full snapshot.
-                        if (sub == 9) PushRemoveStep(i, k, rc); else PushUndo();   // 형광펜은 가볍게 기록할 수 있다
+                        if (sub == Native.FPDF_ANNOT_HIGHLIGHT) PushRemoveStep(i, k, rc); else PushUndo();   // 형광펜은 가볍게 기록할 수 있다
                         page = Page(i);
                         Native.FPDFPage_RemoveAnnot(page, k);
                         CloseCtx();
@@ -856,7 +853,7 @@ namespace PdfViewer
                 {
                     IntPtr ann = Native.FPDFPage_GetAnnot(page, k);
                     if (ann == IntPtr.Zero) continue;
-                    if (Native.FPDFAnnot_GetSubtype(ann) == 9) c++;
+                    if (Native.FPDFAnnot_GetSubtype(ann) == Native.FPDF_ANNOT_HIGHLIGHT) c++;
                     Native.FPDFPage_CloseAnnot(ann);
                 }
                 return c;
@@ -883,7 +880,7 @@ namespace PdfViewer
                     return 1;
                 };
                 FPDF_FILEWRITE fw = new FPDF_FILEWRITE { Version = 1, WriteBlock = Marshal.GetFunctionPointerForDelegate(cb) };
-                int r = Native.FPDF_SaveAsCopy(doc, ref fw, 0x0002 /*FPDF_NO_INCREMENTAL*/);
+                int r = Native.FPDF_SaveAsCopy(doc, ref fw, Native.FPDF_NO_INCREMENTAL);
                 GC.KeepAlive(cb);
                 if (r == 0) throw new Exception("PDF를 저장하지 못했습니다.");
                 return ms.ToArray();

@@ -86,13 +86,13 @@ namespace PdfViewer {
             int bad = 0;
             try {
                 Native.LoadEngine();
-                sb.AppendLine("ZaltaBex " + AppInfo.VersionText + " " + AppInfo.KindText + " test engine=158.0.8125 engine_sec=" + F(Native.ExtractSec) + " path=" + Native.EnginePath);
+                sb.AppendLine("ZaltaBex " + AppInfo.VersionText + " " + AppInfo.KindText + " test engine=" + Native.EngineVersion + " engine_sec=" + F(Native.ExtractSec) + " path=" + Native.EnginePath);
                 foreach (var path in files) {
                     var sw = DateTime.Now;
                     PdfDoc d;
                     // Open returns null on failure, and err 4 is labelled PASSWORD in the log. A
                     // failing file is logged and skipped.
-                    try { uint err; d = PdfDoc.Open(path, null, out err); if (d == null) { sb.AppendLine("FAIL\t" + path + "\terr=" + err + (err == 4 ? " PASSWORD" : "")); continue; } }
+                    try { uint err; d = PdfDoc.Open(path, null, out err); if (d == null) { sb.AppendLine("FAIL\t" + path + "\terr=" + err + (err == Native.FPDF_ERR_PASSWORD ? " PASSWORD" : "")); continue; } }
                     catch (Exception ex) { sb.AppendLine("FAIL\t" + path + "\texc=" + ex.Message); continue; }
                     using (d) {
                         double open = (DateTime.Now - sw).TotalSeconds;
