@@ -56,8 +56,8 @@ namespace PdfViewer {
         // --test [log=file] [find=word] [insert=words.pdf] [edit=out.pdf] [hlcolors] <pdf>...
         // 실제 창을 띄우지 않는 비대화형 시험: 페이지별 렌더, 검색, 삽입·이동·삭제·저장을 순서대로 수행해 결과를 기록
         static int TestMode(string[] args) {
-            string log = null, find = null, insert = null, edit = null, ovw = null, lsv = null, ro = null, luq = null, rec = null, rcan = null, apps = null;
-            bool reg = false, hlc = false;
+            string log = null, find = null, insert = null, edit = null, overwrite = null, lockedSave = null, readOnly = null, lightUndo = null, recent = null, readCancel = null, apps = null;
+            bool register = false, hlColors = false;
             var files = new List<string>();
             foreach (var a in args) {
                 int q = a.IndexOf('=');
@@ -70,15 +70,15 @@ namespace PdfViewer {
                 else if (k == "find") find = v;
                 else if (k == "insert") insert = v;
                 else if (k == "edit") edit = v;
-                else if (k == "overwrite") ovw = v;
-                else if (k == "lockedsave") lsv = v;
-                else if (k == "readonly") ro = v;
-                else if (k == "lightundo") luq = v;
-                else if (k == "recent") rec = v;
-                else if (k == "readcancel") rcan = v;
+                else if (k == "overwrite") overwrite = v;
+                else if (k == "lockedsave") lockedSave = v;
+                else if (k == "readonly") readOnly = v;
+                else if (k == "lightundo") lightUndo = v;
+                else if (k == "recent") recent = v;
+                else if (k == "readcancel") readCancel = v;
                 else if (k == "apps") apps = v;
-                else if (k == "" && v == "register") reg = true;
-                else if (k == "" && v == "hlcolors") hlc = true;
+                else if (k == "" && v == "register") register = true;
+                else if (k == "" && v == "hlcolors") hlColors = true;
                 else files.Add(v);
             }
             var sb = new StringBuilder();
@@ -128,15 +128,15 @@ namespace PdfViewer {
                 // These run after the per-file pass in a fixed order. overwrite, lockedsave and
                 // readonly each remove the last page of the file they are given.
                 if (edit != null && files.Count > 0) bad += EditTest(sb, files[0], insert, edit);
-                if (ovw != null) bad += OverwriteTest(sb, ovw);
-                if (lsv != null) bad += LockedSaveTest(sb, lsv);
-                if (ro != null) bad += ReadOnlyTest(sb, ro);
-                if (reg) bad += RegisterTest(sb);
-                if (luq != null) bad += LightUndoTest(sb, luq);
-                if (rec != null) bad += RecentTest(sb, rec);
-                if (rcan != null) bad += ReadCancelTest(sb, rcan);
+                if (overwrite != null) bad += OverwriteTest(sb, overwrite);
+                if (lockedSave != null) bad += LockedSaveTest(sb, lockedSave);
+                if (readOnly != null) bad += ReadOnlyTest(sb, readOnly);
+                if (register) bad += RegisterTest(sb);
+                if (lightUndo != null) bad += LightUndoTest(sb, lightUndo);
+                if (recent != null) bad += RecentTest(sb, recent);
+                if (readCancel != null) bad += ReadCancelTest(sb, readCancel);
                 if (apps != null) bad += AppsTest(sb, apps, files.FirstOrDefault());
-                if (hlc) bad += HlColorsTest(sb);
+                if (hlColors) bad += HlColorsTest(sb);
             } catch (Exception ex) { sb.AppendLine("ERROR\t" + ex); bad++; }
             // UTF-8 without a byte-order mark.
             if (log != null) File.WriteAllText(log, sb.ToString(), new UTF8Encoding(false));
