@@ -231,8 +231,8 @@ namespace PdfViewer
             // Records where the anchor lies inside its page as a fraction before relayout.
             // Example: 40% down a page that becomes 2000 px tall puts content y = page top + 800
             // back under the anchor.
-            float fx = (float)(pos.X - L[page].X) / (float)L[page].Width;
-            float fy = (float)(pos.Y - L[page].Y) / (float)L[page].Height;
+            float fx = (float)(pos.X - L[page].X) / L[page].Width;
+            float fy = (float)(pos.Y - L[page].Y) / L[page].Height;
             Fit = FitMode.None;
             Zoom = z;
             Relayout();
@@ -546,7 +546,7 @@ namespace PdfViewer
             if (hits.Count > 0)
             {
                 using (var norm = new SolidBrush(Color.FromArgb(90, 255, 170, 0)))
-                using (var cur = new SolidBrush(Color.FromArgb(150, 196, 86, 18)))
+                using (var cur = new SolidBrush(Color.FromArgb(150, AppInfo.Accent)))
                     for (int n = 0; n < hits.Count; n++)
                     {
                         if (hits[n].Page != i) continue;
@@ -557,7 +557,7 @@ namespace PdfViewer
             // Text selection
             if (selPage == i && selRects.Count > 0)
             {
-                using (var br = new SolidBrush(Color.FromArgb(80, 31, 58, 104)))
+                using (var br = new SolidBrush(Color.FromArgb(80, HlNavy)))
                     foreach (RectangleF r in selRects) g.FillRectangle(br, ToScreen(r));
             }
             // Selected highlight (navy frame + handles)
@@ -565,7 +565,7 @@ namespace PdfViewer
             {
                 RectangleF hr = ToScreen(hlRect);
                 if (hlDragging && hlMoved)    // NEVER recolor while only selected — fill only while moving/resizing
-                    using (var fb = new SolidBrush(Color.FromArgb(90, 31, 58, 104)))
+                    using (var fb = new SolidBrush(Color.FromArgb(90, HlNavy)))
                         g.FillRectangle(fb, hr);
                 DrawHlFrame(g, hr);
             }
@@ -621,9 +621,9 @@ namespace PdfViewer
         RectangleF HlClient ()
         {
             float s = PS(hlPage);
-            Rectangle L0 = L[hlPage];
-            return new RectangleF(L0.X + AutoScrollPosition.X + hlRect.X * s,
-                                  L0.Y + AutoScrollPosition.Y + hlRect.Y * s, hlRect.Width * s, hlRect.Height * s);
+            Rectangle pr = L[hlPage];
+            return new RectangleF(pr.X + AutoScrollPosition.X + hlRect.X * s,
+                                  pr.Y + AutoScrollPosition.Y + hlRect.Y * s, hlRect.Width * s, hlRect.Height * s);
         }
 
         // 0..7 = handle, 8 = interior, -1 = none (hit area = handle + 3px, matching the paint pass)

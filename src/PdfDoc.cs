@@ -189,9 +189,8 @@ namespace PdfViewer
         public Size PixelSize(int i, float scale)
         {
             // For example, 612 × 792 at scale 1.5 gives 918 × 1188 pixels, never below 1 × 1.
-            Size cur = new Size(Math.Max(1, (int)Math.Round(Sizes[i].Width * scale)),
-                                Math.Max(1, (int)Math.Round(Sizes[i].Height * scale)));
-            return cur;
+            return new Size(Math.Max(1, (int)Math.Round(Sizes[i].Width * scale)),
+                            Math.Max(1, (int)Math.Round(Sizes[i].Height * scale)));
         }
 
         // 화면에 보이는 영역(region, 표시 좌표)만 그린다. region이 비면 쪽 전체.
